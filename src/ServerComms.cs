@@ -12,7 +12,7 @@ namespace vStripsStart {
         public static event EventHandler DownloadProgessChanged = null;
 
         private static int serverPortTestSweatbox = 17793;
-        private static string vStripsServerName = "hub.updates.example";
+        private static string vStripsServerName = Environment.GetEnvironmentVariable("VSTRIPS_SERVER") ?? "hub.updates.example";
         private static int vStripsPort = 0;
         private static bool _started = false;
         private static string _psk = "PRE_SHARED_KEY_PLACEHOLDER";
