@@ -125,6 +125,7 @@ namespace vStripsStart {
         private static bool moveFile(string from, string to) {
             bool movedIt = false;
             try {
+                Directory.CreateDirectory(Path.GetDirectoryName(to));
                 File.Move(from, to);
                 movedIt = true;
             }

@@ -59,7 +59,10 @@ namespace vStripsStart {
 
             ServerComms.Stop();
 
-            updateState = updateStateType.Success;
+            // closed before the update ended: start all the same
+            if (updateState != updateStateType.UpdateFailed) {
+                updateState = updateStateType.Success;
+            }
             if (updateState == updateStateType.Success) {
                 if (!startUpdated) {
                     string appToStart = startvStrips(args);
@@ -157,8 +160,12 @@ namespace vStripsStart {
         private static void getFiles() {
             Console.WriteLine(string.Format("Asking for {0} file(s)", serverManifest.Files.Count));
             updateState = updateStateType.FileUpdated;
+            string failedFile = null;
             foreach (FileRecord record in serverManifest.Files) {
                 getFile(record);
+                if (updateState != updateStateType.FileUpdated) {
+                    failedFile = fileBeingUpdated;
+                }
                 if (updateState != updateStateType.FileUpdated 
                 && record.Name == "START") {
                     // The update failed, so put the renamed file back.
@@ -172,9 +179,10 @@ namespace vStripsStart {
                 }
             }
 
-            if (updateState == updateStateType.FileUpdated) {
+            if (failedFile == null) {
                 updateState = updateStateType.Success;
             } else {
+                fileBeingUpdated = failedFile;
                 updateState = updateStateType.UpdateFailed;
             }
             Console.WriteLine("Finished Asking for file(s)");
@@ -238,7 +246,8 @@ namespace vStripsStart {
         public static void FileReceived(string name, byte[] fileData) {
             FileRecord record = serverManifest.FindFile(name);
             if (record != null) {
-                updateState = FileUpdater.UpdateFile(record, fileData) ? updateStateType.FileUpdated : updateStateType.UpdateFailed;
+                // GotFile: it came but could not be written; getFiles sets the update's result
+                updateState = FileUpdater.UpdateFile(record, fileData) ? updateStateType.FileUpdated : updateStateType.GotFile;
                 // If READMEs were downloaded start them up ...
                 if (updateState == updateStateType.FileUpdated 
                     && name.StartsWith("README")) {
@@ -252,7 +261,7 @@ namespace vStripsStart {
 
         public static void domainErrorHandler(object sender, UnhandledExceptionEventArgs e) {
             string folder = vStripsFolders["DOCS"];
-            string date = DateTime.UtcNow.ToString("yyyy-MM-dd hh-mm-ss");
+            string date = DateTime.UtcNow.ToString("yyyy-MM-dd HH-mm-ss");
             string path = Path.Combine(folder, "Error " + date + ".txt");
             StringBuilder popup = new StringBuilder();
             StringBuilder file = new StringBuilder();

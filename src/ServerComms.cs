@@ -19,6 +19,7 @@ namespace vStripsStart {
         private static List<char> validKeyChars = new List<char>() { '0','1','2','3','4','5','6','7','8','9','a','b','c','d','e','f','A','B','C','D','E','F' };
         private static TcpClient _vStripsClient = null;
         private static bool _keepRunning = true;
+        private static int _runs = 0;
         private static byte[] _serverKey = new byte[16];
         private static byte[] _clientKey = new byte[16];
         private static byte[] rxData = new byte[4];
@@ -40,7 +41,8 @@ namespace vStripsStart {
             _vStripsClient = new TcpClient();
             _keepRunning = _started = true;
             uniqueId = myId;
-            ThreadPool.QueueUserWorkItem((o) => { doActions(); });
+            int run = ++_runs;
+            ThreadPool.QueueUserWorkItem((o) => { doActions(run); });
         }
 
         public static void Stop() {
@@ -61,7 +63,7 @@ namespace vStripsStart {
                     connected = false;
                 }
                 if (connected) {
-                    int messageLength = _clientKey.Length + message.Length;
+                    int messageLength = _clientKey.Length + Encoding.UTF8.GetByteCount(message);
                     byte[] data = new byte[messageLength + 4];
                     BitConverter.GetBytes(messageLength).CopyTo(data, 0);
                     _clientKey.CopyTo(data, 4);
@@ -78,8 +80,8 @@ namespace vStripsStart {
         public static string MyKey { get; private set; }
         public static string ServerKey { get; private set; }
 
-        private static void doActions() {
-            while (_keepRunning) {
+        private static void doActions(int run) {
+            while (_keepRunning && run == _runs) {
                 bool connected = false;
                 try {
                     connected = _vStripsClient.Connected;
@@ -106,16 +108,17 @@ namespace vStripsStart {
                 try {
                     if (_vStripsClient.Connected) {
                         dataLength = 0;
-                        if (readData(4, buffer)) {
+                        bool readOK = readData(4, buffer);
+                        if (readOK) {
                             dataLength = BitConverter.ToInt32(buffer, 0);
                             if (dataLength > buffer.Length) {
                                 buffer = new byte[dataLength];
                             }
                         }
                         if (dataLength != 0) {
-                            readData(dataLength, buffer);
+                            readOK = readData(dataLength, buffer);
                         }
-                        if (dataLength != 0) {
+                        if (readOK && dataLength != 0) {
                             bool keyOK = false;
                             if (dataLength > _serverKey.Length) {
                                 keyOK = true;
@@ -147,7 +150,11 @@ namespace vStripsStart {
                                 }
                             }
                         }
-                        keepListening = true;
+                        keepListening = readOK;
+                        if (!readOK) {
+                            // closed or dropped by the server: doActions connects again
+                            _vStripsClient.Close();
+                        }
                     }
                 }
                 catch (Exception ex) {
@@ -199,6 +206,7 @@ namespace vStripsStart {
             catch { }
             if (result != null && result.AddressList.Length > 0) {
                 try {
+                    _vStripsClient.Close();
                     _vStripsClient = new TcpClient();
                     _vStripsClient.Connect(vStripsServerName, vStripsPort);
                     NetworkStream drone = _vStripsClient.GetStream();
@@ -210,7 +218,7 @@ namespace vStripsStart {
                     string uId = null;
                     if (!string.IsNullOrEmpty(uniqueId)) {
                         uId = ":" + uniqueId + ":" + userName;
-                        messageLength += uId.Length;
+                        messageLength += Encoding.UTF8.GetByteCount(uId);
                     }
                     byte[] intBytes = new byte[messageLength + 4];
                     BitConverter.GetBytes(messageLength).CopyTo(intBytes, 0);
@@ -259,6 +267,8 @@ namespace vStripsStart {
                         Console.WriteLine("SERVER ERROR : {0}", ex.Message);
                         ex = ex.InnerException;
                     }
+                    // as after a failed look-up: no tight loop of connects while the server is down
+                    Thread.Sleep(5000);
                 }
             }
             else {

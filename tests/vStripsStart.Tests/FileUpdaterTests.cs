@@ -40,7 +40,7 @@ namespace vStripsStart.Tests {
         [Fact]
         public void ChangedPathMovesTheInstalledFile() {
             string oldPath = install("Airports", 3).Path;
-            string newPath = Path.Combine(folder, "Moved.txt");
+            string newPath = Path.Combine(folder, "Moved", "Airports.txt");
             Assert.False(FileUpdater.FileNeeded("Airports", 3, newPath));
             Assert.False(File.Exists(oldPath));
             Assert.Equal("Airports", File.ReadAllText(newPath));

@@ -50,6 +50,8 @@ namespace vStripsStart.Tests {
             }
             if (home != null) {
                 info.EnvironmentVariables["HOME"] = home;
+                // a user of its own, whose name is not ASCII
+                info.EnvironmentVariables["USER"] = "José";
             }
             Process process = new Process() { StartInfo = info };
             process.OutputDataReceived += (sender, e) => {

@@ -71,11 +71,31 @@ namespace vStripsStart.Tests {
         [Fact]
         public void StartsTheMainProgramWithoutAServer() {
             File.Copy(Launcher.Built("vStripsWorker.dll"), Path.Combine(inst, "vStripsWorker.dll"));
+            // a name that does not resolve, then no server listening: no tight loop of connects either way
+            foreach (string server in new[] { null, "127.0.0.1" }) {
+                StringBuilder output = new StringBuilder();
+                Stopwatch waited = Stopwatch.StartNew();
+                Assert.True(launch(server, output).WaitForExit(60 * 1000));
+                Assert.Contains("main program started", Launcher.Text(output));
+                Assert.True(waited.Elapsed.TotalSeconds >= 10);
+                Assert.InRange(Regex.Matches(Launcher.Text(output), "SERVER ERROR").Count, 0, 4);
+            }
+        }
+
+        [Fact]
+        public void ShowsAFailedUpdateInsteadOfStartingTheMainProgram() {
+            File.Copy(Launcher.Built("vStripsWorker.dll"), Path.Combine(inst, "vStripsWorker.dll"));
+            // a folder stands where the first file goes: it can't be written, the last one can
+            Directory.CreateDirectory(Path.Combine(home, "vStrips", "Blocked"));
+            Launcher.Serve(served, "Blocked", 1, "DOCS/Blocked", new byte[] { 66 });
+            Launcher.Serve(served, "Airports", 1, "DATA/Airports.txt", new byte[] { 65 });
+            processes.Add(Launcher.StartServer(served));
             StringBuilder output = new StringBuilder();
-            Stopwatch waited = Stopwatch.StartNew();
-            Assert.True(launch(null, output).WaitForExit(60 * 1000));
-            Assert.Contains("main program started", Launcher.Text(output));
-            Assert.True(waited.Elapsed.TotalSeconds >= 10);
+            Process launcher = launch("127.0.0.1", output);
+            Assert.True(Launcher.WaitFor(() => Launcher.Text(output).Contains("Finished Asking"), 60), Launcher.Text(output));
+            // the "Can't update file" box waits for its OK, and the main program does not start
+            Assert.False(launcher.WaitForExit(5 * 1000));
+            Assert.DoesNotContain("main program started", Launcher.Text(output));
         }
 
         [Fact]

@@ -26,10 +26,8 @@ namespace vStripsStart.Tests {
             }
         }
 
-        [Fact]
-        public void FetchesTheWantedFilesIntoTheirFolders() {
-            string root = Launcher.NewFolder();
-            string served = Launcher.NewFolder();
+        // Program's folders and local manifest under root, and its start window
+        private static string prepare(string root) {
             Program.vStripsFolders = new Dictionary<string, string>() {
                 { "DOCS", Path.Combine(root, "home", "DOCS") },
                 { "DATA", Path.Combine(root, "home", "DATA") },
@@ -38,6 +36,14 @@ namespace vStripsStart.Tests {
             string manifestPath = Path.Combine(root, "vStripsManifest.txt");
             FileUpdater.Manifest = FileManifest.Load(manifestPath);
             Program.theForm = new Form1();
+            return manifestPath;
+        }
+
+        [Fact]
+        public void FetchesTheWantedFilesIntoTheirFolders() {
+            string root = Launcher.NewFolder();
+            string served = Launcher.NewFolder();
+            string manifestPath = prepare(root);
             byte[] big = Enumerable.Range(0, 5000).Select(i => (byte)i).ToArray();
             Launcher.Serve(served, "Notes", 1, "DOCS/Notes.txt", new byte[] { 78, 79 });
             Launcher.Serve(served, "Airports", 2, "DATA/Airports.txt", new byte[] { 65 });
@@ -58,6 +64,34 @@ namespace vStripsStart.Tests {
                 Assert.Contains("INST/Big.bin (3 of 3)", Program.theForm.Controls.OfType<Label>().Single().Text);
                 Assert.Equal(100, Program.theForm.Controls.OfType<ProgressBar>().Single().Value);
             } finally {
+                ServerComms.Stop();
+                Launcher.End(server);
+            }
+        }
+
+        [Fact]
+        public void FetchesAFileAgainWhenTheServerDropsWhileSendingIt() {
+            string root = Launcher.NewFolder();
+            string served = Launcher.NewFolder();
+            string manifestPath = prepare(root);
+            // more than the sockets hold: the server restarts part way through it
+            byte[] big = Enumerable.Range(0, 16 << 20).Select(i => (byte)(i % 251)).ToArray();
+            Launcher.Serve(served, "Big", 1, "INST/Big.bin", big);
+            Process server = Launcher.StartServer(served);
+            EventHandler restart = null;
+            restart = (sender, e) => {
+                ServerComms.DownloadProgessChanged -= restart;
+                Launcher.End(server);
+                server.WaitForExit();
+                server = Launcher.StartServer(served);
+            };
+            ServerComms.DownloadProgessChanged += restart;
+            try {
+                ServerComms.Start("testid");
+                Assert.True(Launcher.WaitFor(() => FileManifest.Load(manifestPath).FindFile("Big") != null, 60));
+                Assert.True(big.SequenceEqual(File.ReadAllBytes(Path.Combine(root, "home", "INST", "Big.bin"))));
+            } finally {
+                ServerComms.DownloadProgessChanged -= restart;
                 ServerComms.Stop();
                 Launcher.End(server);
             }
