@@ -167,7 +167,7 @@ namespace vStripsStart {
         private static bool readData(int dataLength, byte[] data) {
             int remainingLength = dataLength;
             try {
-                NetworkStream drone = _vStripsClient.GetStream();
+                NetworkStream stream = _vStripsClient.GetStream();
                 if (dataLength > 0 && data.Length >= dataLength) {
                     int dataIndex = 0;
                     int chunk = 0;
@@ -176,7 +176,7 @@ namespace vStripsStart {
                         if (chunkSize > remainingLength) {
                             chunkSize = remainingLength;
                         }
-                        chunk = drone.Read(data, dataIndex, chunkSize);
+                        chunk = stream.Read(data, dataIndex, chunkSize);
                         dataIndex += chunk;
                         remainingLength -= chunk;
                         // report progress
@@ -209,7 +209,7 @@ namespace vStripsStart {
                     _vStripsClient.Close();
                     _vStripsClient = new TcpClient();
                     _vStripsClient.Connect(vStripsServerName, vStripsPort);
-                    NetworkStream drone = _vStripsClient.GetStream();
+                    NetworkStream stream = _vStripsClient.GetStream();
 
                     Guid guid = Guid.NewGuid();
                     string requestCode = "0.0.0.0-00";
@@ -220,35 +220,35 @@ namespace vStripsStart {
                         uId = ":" + uniqueId + ":" + userName;
                         messageLength += Encoding.UTF8.GetByteCount(uId);
                     }
-                    byte[] intBytes = new byte[messageLength + 4];
-                    BitConverter.GetBytes(messageLength).CopyTo(intBytes, 0);
-                    guid.ToByteArray().CopyTo(intBytes, 4);
-                    Encoding.UTF8.GetBytes(requestCode).CopyTo(intBytes, guid.ToByteArray().Length + 4);
+                    byte[] data = new byte[messageLength + 4];
+                    BitConverter.GetBytes(messageLength).CopyTo(data, 0);
+                    guid.ToByteArray().CopyTo(data, 4);
+                    Encoding.UTF8.GetBytes(requestCode).CopyTo(data, guid.ToByteArray().Length + 4);
                     if (!string.IsNullOrEmpty(uId)) {
-                        Encoding.UTF8.GetBytes(uId).CopyTo(intBytes, requestCode.Length + guid.ToByteArray().Length + 4);
+                        Encoding.UTF8.GetBytes(uId).CopyTo(data, requestCode.Length + guid.ToByteArray().Length + 4);
                     }
-                    drone.Write(intBytes, 0, intBytes.Length);
+                    stream.Write(data, 0, data.Length);
 
-                    bool moreResponses = false;
-                    while (!moreResponses) {
-                        if (!readData(4, intBytes)) {
+                    bool handshakeEnded = false;
+                    while (!handshakeEnded) {
+                        if (!readData(4, data)) {
                             _vStripsClient.Close();
-                            moreResponses = true;
+                            handshakeEnded = true;
                         }
                         else {
-                            messageLength = BitConverter.ToInt32(intBytes, 0);
+                            messageLength = BitConverter.ToInt32(data, 0);
                             if (messageLength != 0) {
-                                moreResponses = true;
-                                intBytes = new byte[messageLength];
-                                if (!readData(messageLength, intBytes)) {
+                                handshakeEnded = true;
+                                data = new byte[messageLength];
+                                if (!readData(messageLength, data)) {
                                     _vStripsClient.Close();
-                                    moreResponses = true;
+                                    handshakeEnded = true;
                                 }
                                 else {
                                     byte[] ps = Encoding.UTF8.GetBytes(_psk);
                                     byte[] key = new byte[16 + guid.ToByteArray().Length + ps.Length];
                                     guid.ToByteArray().CopyTo(key, 0);
-                                    intBytes.CopyTo(key, guid.ToByteArray().Length);
+                                    data.CopyTo(key, guid.ToByteArray().Length);
                                     ps.CopyTo(key, 16 + guid.ToByteArray().Length);
                                     using (SHA512Managed sha512 = new SHA512Managed()) {
                                         byte[] hash512 = sha512.ComputeHash(key);
