@@ -141,7 +141,7 @@ namespace vStripsStart {
                                     // FILE
                                     StringBuilder fileName = new StringBuilder();
                                     while ((char)buffer[dataIndex++] != ':') {
-                                        fileName.Append((char)buffer[dataIndex - 1]); ;
+                                        fileName.Append((char)buffer[dataIndex - 1]);
                                     }
                                     remainingLength = dataLength - dataIndex;
                                     byte[] fileData = new byte[remainingLength];
